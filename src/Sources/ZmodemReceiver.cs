@@ -22,7 +22,7 @@ namespace ELRARIO.FileTransfer
 		private const int ZCRC_EQUAL = 1;
 
 		//Header type acknowledged after a ZCRCW data frame.
-		private const byte ZCRCW_ACK = 131;
+		private const byte ZCRCW_ACK = ZACK;
 
 		//Local handling of existing files.
 		public enum ManageOpts
@@ -528,7 +528,7 @@ namespace ELRARIO.FileTransfer
 						}
 
 						Debug.Print("rzfile(): dumping buffer and sending new ZRPOS.");
-						sPort.DiscardInBuffer();
+						Zmodem.purgeline(sPort);
 						zmputs(ref Zmodem.Attn);		// try resyncing
 
 						goto RetryLoader;

@@ -148,6 +148,7 @@ namespace ELRARIO.FileTransfer
 
             // Send ZRQINIT out protocol initiator
             Debug.Print("Sending init...");
+            purgeline(sPort);    // drop ZRINITs answering earlier ZRQINITs
             zshhdr(sPort, ZRQINIT, ref Txhdr);
             zrqinits_sent++;
 
@@ -281,7 +282,7 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
 
         private void ZSDATA(ref byte[] buff, ushort length, byte frameend)
         {
-            if (Txfcs32)
+            if (Crc32t)
             {
                 zsda32(sPort, ref buff, length, frameend);
             }
@@ -330,7 +331,7 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
                 zsbhdr(sPort, ZFILE, ref Txhdr);
 
                 sb = new StringBuilder();
-                sb.Append(fi.Name + "\0\0");
+                sb.Append(fi.Name + "\0" + fi.Length + " " + makeOctalString(date) + "\0");
 
                 byte[] temp=new byte[sb.Length+2];
                 System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(sb.ToString()), temp, System.Text.Encoding.UTF8.GetBytes(sb.ToString()).Length);
@@ -461,7 +462,7 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
                 endOfFile=ZCRCG;    
             
             
-            if (endOfFile != ZCRCQ || lastHdr != ZACK)
+            if (lastHdr != ZACK || (Rxflags & CANOVIO) != CANOVIO || rxBuffIsSet || (Rxflags & CANFDX) != CANFDX)
             {   // Don't waste time on Overkill, please.. this means that we just sent ZCRCQ
                 stohdr(bytes_sent);
                 zsbhdr(sPort, ZDATA, ref Txhdr);
@@ -492,8 +493,8 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
             switch(num)
             {
                 case ZFIN:
-                    sPort.WriteByte((byte)'O');
-                    sPort.WriteByte((byte)'O');
+                    sPort.Write("O");
+                    sPort.Write("O");
                     return 0;
                 case ZCAN:
                     Debug.Print("sendZFIN(): got zcan instead of zfin");
