@@ -247,6 +247,7 @@ namespace ELRARIO.FileTransfer
 		//{
 		public bool doTasks()
 		{
+			Zmodem.Rxtimeout = DisableTimeouts ? 0 : zrTimeout * 10;
 			switch (state)
 			{
 				case STATES.INIT:
@@ -260,7 +261,7 @@ namespace ELRARIO.FileTransfer
 							//construct a ZRINIT header.
 							Zmodem.stohdr(MAX_TXFRAME);
 							Zmodem.Txhdr[3] |= CANFDX|CANOVIO|CANFC32;
-							if(zctlEsc==true) Zmodem.Txhdr[3] |= CANLZW;
+							if(zctlEsc==true) Zmodem.Txhdr[3] |= ESCCTL;
 
 							Zmodem.zshhdr(sPort, tryzhdrtype, ref Zmodem.Txhdr);
 							init_loops++;
@@ -394,6 +395,7 @@ namespace ELRARIO.FileTransfer
 				{
 					case ZEOF:
 						state = STATES.INIT;
+						init_loops = zrqinits_received = 0;
 						//We fall through to again, hopes for a long transfer session.
 						pollOnNext=true;
 						return r;
@@ -630,7 +632,7 @@ namespace ELRARIO.FileTransfer
 		{
 			for (int i=0; i<s.Length  ; i++)
 			{
-				if (s[i]==0xdd || s[i]==0xde)
+				if (s[i]!=0xdd && s[i]!=0xde)
 				{
 						sPort.Write(s, i, 1);
 				}
@@ -787,6 +789,7 @@ namespace ELRARIO.FileTransfer
 
 			if (ThisBinary == true && zconv == ZCBIN && ResumeEnable ) zconv = ZCRESUM;
 			if (zmanag == ZMAPND && zconv != ZCRESUM) openmode = FileMode.Append;
+			else if (zconv != ZCRESUM) openmode = FileMode.Create;
 			if(skipifnotfound == true ) openmode = FileMode.Open;
 
 			if((zm.mode & UNIXFILE ) != 0)
@@ -844,7 +847,7 @@ namespace ELRARIO.FileTransfer
 				}
 				else
 				{
-					if ((zmanag & ZMMASK) != ZMCHNG)
+					if ((zmanag & ZMMASK) != ZMCHNG && renameExistingFiles == false)
 					{
 						Debug.Print("Skipping: " + zm.fname + ", file exists");
 						return ERROR;
@@ -873,11 +876,23 @@ namespace ELRARIO.FileTransfer
 				}
 			}
 
+			try
+			{
+				string dirstring = Path.GetDirectoryName(zm.fname);
+
+				if(dirstring.Length > 0 && Directory.Exists(dirstring) == false)
+					Directory.CreateDirectory(dirstring);
+			}
+			catch
+			{
+				Debug.Print("processZfileInfo(): Cannot Create Directory for file, " + zm.fname + " \r \n");
+			}
+
 			//Open the file. Other than C/C++ it will just fail if we have no file stream instance for it.
 			try
 			{
 				if (zm.fs == null)
-					zm.fs = File.Open(zm.fname, openmode, FileAccess.ReadWrite);
+					zm.fs = File.Open(zm.fname, openmode, (openmode == FileMode.Append) ? FileAccess.Write : FileAccess.ReadWrite);
 			}
 			catch
 			{
@@ -932,6 +947,7 @@ namespace ELRARIO.FileTransfer
 					else
 					{
 						zm.bytes_skipped =0;
+						zm.fs.SetLength(0);
 					}
 
 					zm.bytes_received = zm.bytes_skipped;
@@ -944,18 +960,6 @@ namespace ELRARIO.FileTransfer
 				zm.bytes_skipped = 0;
 			}
 		
-
-			try
-			{
-				string dirstring = Path.GetDirectoryName(zm.fname);
-
-				if(dirstring.Length > 0 && Directory.Exists(dirstring) == false)
-					Directory.CreateDirectory(dirstring);
-			}
-			catch
-			{
-				Debug.Print("processZfileInfo(): Cannot Create Directory for file, " + zm.fname + " \r \n");
-			}
 
 			if(zm.fs == null)
 			{
