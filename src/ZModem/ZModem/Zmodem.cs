@@ -47,7 +47,6 @@ namespace ELRARIO.FileTransfer
         public const int ZCAN = 16;
         public const int ZFREECNT = 17;
         public const int ZCOMMAND = 18;
-        public const int ZSTDERR = 19;
 
         // What zgethdr returns for these headers
         public const int GOT_ZFILE = ZFILE;
@@ -86,18 +85,13 @@ namespace ELRARIO.FileTransfer
         // ZRINIT flags (ZF0)
         public const int CANFDX = 0x01;
         public const int CANOVIO = 0x02;
-        public const int CANBRK = 0x04;
-        public const int CANCRY = 0x08;
-        public const int CANLZW = 0x10;
         public const int CANFC32 = 0x20;
         public const int ESCCTL = 0x40;
-        public const int ESC8 = 0x80;
 
-        // ZSINIT flags (ZF0)
+        // ZSINIT flag (ZF0)
         public const int TESCCTL = 0x40;
-        public const int TESC8 = 0x80;
 
-        // ZFILE conversion (ZF0), management (ZF1), transport (ZF2)
+        // ZFILE conversion (ZF0), management (ZF1)
         public const int ZCBIN = 1;
         public const int ZCNL = 2;
         public const int ZCRESUM = 3;
@@ -106,14 +100,10 @@ namespace ELRARIO.FileTransfer
         public const int ZMAPND = 3;
         public const int ZMCLOB = 4;
         public const int ZMNEW = 5;
-        public const int ZMDIFF = 6;
-        public const int ZMPROT = 7;
         public const int ZMCHNG = 8;
         public const int ZMMASK = 0x1F;
         public const int ZMSKNOLOC = 0x80;
         public const int ZF2_ZMSKNOLOC = ZMSKNOLOC;
-        public const int ZTLZW = 1;
-        public const int ZTRLE = 3;
 
         // Mode bit of a Unix regular file in the ZFILE data
         public const uint UNIXFILE = 0x8000;
