@@ -1,10 +1,9 @@
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-using System.IO.Ports;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ELRARIO.FileTransfer.Tests
