@@ -193,8 +193,8 @@ namespace ELRARIO.FileTransfer
         }
 
         // Sends length bytes of buf escaped, then ZDLE and the frame end for a subpacket (frameend >= 0),
-        // then the CRC of both: CRC-16 high byte first, or CRC-32 low byte first.
-        private static void zsendcrc(byte[] buf, int length, int frameend, bool crc32)
+        // then the CRC of both: CRC-16 high byte first, or CRC-32 low byte first; after ZCRCW an XON.
+        private static void zsendcrc(SerialPort port, byte[] buf, int length, int frameend, bool crc32)
         {
             uint crc = crc32 ? 0xFFFFFFFF : 0;
             for (int n = 0; n < length; n++)
@@ -219,6 +219,9 @@ namespace ELRARIO.FileTransfer
                 zsendline((byte)(crc >> 8));
                 zsendline((byte)crc);
             }
+            if (frameend == ZCRCW)
+                xsendline(XON);
+            flushmo(port);
         }
 
         // Sends a hex header: ZPAD ZPAD ZDLE ZHEX, type, 4 bytes and CRC-16 as lowercase hex, CR LF (XON).
@@ -247,26 +250,19 @@ namespace ELRARIO.FileTransfer
         {
             Crc32t = Txfcs32;
             xsendline(ZPAD); xsendline(ZDLE); xsendline(Crc32t ? ZBIN32 : ZBIN);
-            zsendcrc(new byte[] { (byte)type, hdr[0], hdr[1], hdr[2], hdr[3] }, 5, -1, Crc32t);
-            flushmo(port);
+            zsendcrc(port, new byte[] { (byte)type, hdr[0], hdr[1], hdr[2], hdr[3] }, 5, -1, Crc32t);
         }
 
         // Sends a data subpacket with CRC-16.
         public static void zsdata(SerialPort port, ref byte[] buf, ushort length, byte frameend)
         {
-            zsendcrc(buf, length, frameend, false);
-            if (frameend == ZCRCW)
-                xsendline(XON);
-            flushmo(port);
+            zsendcrc(port, buf, length, frameend, false);
         }
 
         // Sends a data subpacket with CRC-32.
         public static void zsda32(SerialPort port, ref byte[] buf, ushort length, byte frameend)
         {
-            zsendcrc(buf, length, frameend, true);
-            if (frameend == ZCRCW)
-                xsendline(XON);
-            flushmo(port);
+            zsendcrc(port, buf, length, frameend, true);
         }
 
         public static void stohdr(uint pos)
@@ -385,44 +381,45 @@ namespace ELRARIO.FileTransfer
             return c;
         }
 
-        // Reads the CRC that follows a header or subpacket into crc and checks it: 0, or ERROR, TIMEOUT, RCDO, ZCAN.
-        private static int zrdcrc(SerialPort port, int kind, uint crc)
+        // Reads count bytes of a header or CRC (hex digits after ZHEX, else escaped) into buf, when given,
+        // and into crc: 0, or ERROR, TIMEOUT, RCDO, ZCAN.
+        private static int zrdbytes(SerialPort port, int kind, byte[] buf, int count, ref uint crc)
         {
-            bool crc32 = (kind == ZBIN32);
-            for (int n = crc32 ? 4 : 2; n > 0; n--)
+            for (int n = 0; n < count; n++)
             {
                 int c = (kind == ZHEX) ? zgethex(port) : zdlread(port);
                 if (c < 0)
                     return c;
                 if (c > 0xFF)
                     return (c == GOTCAN) ? ZCAN : ERROR;
-                crc = updcrc(crc32, (byte)c, crc);
+                if (buf != null)
+                    buf[n] = (byte)c;
+                crc = updcrc(kind == ZBIN32, (byte)c, crc);
             }
-            if (crc != (crc32 ? 0xDEBB20E3 : 0))
+            return 0;
+        }
+
+        // Reads the CRC that follows a header or subpacket and checks it against crc, that of what came before:
+        // 0, or ERROR, TIMEOUT, RCDO, ZCAN.
+        private static int zrdcrc(SerialPort port, int kind, uint crc)
+        {
+            int ret = zrdbytes(port, kind, null, (kind == ZBIN32) ? 4 : 2, ref crc);
+            if (ret == 0 && crc != ((kind == ZBIN32) ? 0xDEBB20E3 : 0))
             {
                 Debug.Print("Bad CRC");
                 return ERROR;
             }
-            return 0;
+            return ret;
         }
 
         // Reads a header of this kind after ZPAD ZDLE kind: its type, or ERROR, TIMEOUT, RCDO, ZCAN.
         private static int zrhdr(SerialPort port, int kind, byte[] hdr)
         {
-            bool crc32 = (kind == ZBIN32);
-            uint crc = crc32 ? 0xFFFFFFFF : 0;
+            uint crc = (kind == ZBIN32) ? 0xFFFFFFFF : 0;
             byte[] frame = new byte[5];
-            for (int n = 0; n < 5; n++)
-            {
-                int c = (kind == ZHEX) ? zgethex(port) : zdlread(port);
-                if (c < 0)
-                    return c;
-                if (c > 0xFF)
-                    return (c == GOTCAN) ? ZCAN : ERROR;
-                frame[n] = (byte)c;
-                crc = updcrc(crc32, (byte)c, crc);
-            }
-            int ret = zrdcrc(port, kind, crc);
+            int ret = zrdbytes(port, kind, frame, 5, ref crc);
+            if (ret == 0)
+                ret = zrdcrc(port, kind, crc);
             if (ret != 0)
                 return ret;
             Array.Copy(frame, 1, hdr, 0, 4);
