@@ -112,10 +112,11 @@ namespace ELRARIO.FileTransfer.Tests
         {
             using Line line = new Line();
             File.WriteAllBytes(line.Peer + "a", New);
-            line.Start("sz a");
+            line.Start("sz --full-path a ../peer/a");    // the second name leads out of the prefix's folder
             line.Receive(r => r.filePrefix += "in/sub/");
             Assert.Equal(0, line.Wait());
             Assert.Equal(New, File.ReadAllBytes(line.Dir + "in/sub/a"));
+            Assert.False(Directory.Exists(line.Dir + "in/peer"));
         }
     }
 }

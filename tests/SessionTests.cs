@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ELRARIO.FileTransfer.Tests
 {
-    // ZmodemReceiver's session: long batches, control-character escaping, the attention string.
+    // ZmodemReceiver's session: long batches, a silent sender, control-character escaping, the attention string.
     public class SessionTests
     {
         [Fact]
@@ -22,6 +22,13 @@ namespace ELRARIO.FileTransfer.Tests
             line.Receive();
             Assert.Equal(0, line.Wait());
             Assert.All(names, name => Assert.Equal(File.ReadAllBytes(line.Peer + name), File.ReadAllBytes(line.Dir + name)));
+        }
+
+        [Fact]
+        public void SilentSenderTimesOut()
+        {
+            using Line line = new Line();
+            line.Receive(r => r.Timeout = 1);    // doTasks() turns false after ten ZRINITs
         }
 
         [Fact]

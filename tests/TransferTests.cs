@@ -12,11 +12,11 @@ namespace ELRARIO.FileTransfer.Tests
         {
             using Line line = new Line();
             byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
-            File.WriteAllBytes(line.Dir + "all.bin", data);
+            File.WriteAllBytes(line.Dir + "all-äöü.bin", data);
             line.Start("rz");
-            Line.Run(new ZmodemSender(line.Port, line.Dir + "all.bin").doTasks);
+            Line.Run(new ZmodemSender(line.Port, line.Dir + "all-äöü.bin").doTasks);
             Assert.Equal(0, line.Wait());
-            Assert.Equal(data, File.ReadAllBytes(line.Peer + "all.bin"));
+            Assert.Equal(data, File.ReadAllBytes(line.Peer + "all-äöü.bin"));
             Assert.DoesNotContain("Jumping", line.Log.ToString());    // rz asked for nothing again
         }
 

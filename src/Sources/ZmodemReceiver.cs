@@ -359,6 +359,7 @@ namespace ELRARIO.FileTransfer
 						}
 						
 					}
+					else state = STATES.TIMED_OUT;
 					
 					break;
 					
@@ -368,7 +369,7 @@ namespace ELRARIO.FileTransfer
 					break;
 					
 				case STATES.TIMED_OUT:
-					break;
+					return false;
 			   case STATES.DONE:
 				   Debug.Print("Transfer Session Complete");
 					return false;							
@@ -619,6 +620,7 @@ namespace ELRARIO.FileTransfer
 					catch (Exception putsec_err)
 					{
 						Debug.Print("Putsec(): writing ascii byte. "+putsec_err.ToString());
+						return ERROR;
 					}
 				}
 			}
@@ -695,6 +697,10 @@ namespace ELRARIO.FileTransfer
 			StringBuilder sb = new StringBuilder();
 			
 			zm.fname = sb.Clear().Append(filePrefix).Append(Encoding.UTF8.GetChars(buff, 0, c)).ToString();
+			
+			//The sender's name must not lead out of the prefix's folder.
+			string rxdir = Path.GetFullPath(filePrefix + "_");
+			if (!Path.GetFullPath(zm.fname).StartsWith(rxdir.Remove(rxdir.Length - 1), StringComparison.Ordinal)) return ERROR;
 			
 			Debug.Print("Receiving File: " + zm.fname + "\r\n");
 			

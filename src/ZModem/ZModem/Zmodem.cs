@@ -291,6 +291,8 @@ namespace ELRARIO.FileTransfer
                     port.ReadTimeout = (timeout > 0) ? timeout * 100 : SerialPort.InfiniteTimeout;
                     rxleft = port.Read(Rxbuf, 0, Rxbuf.Length);
                     rxptr = 0;
+                    if (rxleft == 0)
+                        return TIMEOUT;
                 }
                 catch (TimeoutException)
                 {
