@@ -260,8 +260,8 @@ namespace ELRARIO.FileTransfer
 						{
 							//construct a ZRINIT header.
 							Zmodem.stohdr(MAX_TXFRAME);
-							Zmodem.Txhdr[3] |= CANFDX|CANOVIO|CANFC32;
-							if(zctlEsc==true) Zmodem.Txhdr[3] |= ESCCTL;
+							Zmodem.Txhdr[ZF0] |= CANFDX|CANOVIO|CANFC32;
+							if(zctlEsc==true) Zmodem.Txhdr[ZF0] |= ESCCTL;
 
 							Zmodem.zshhdr(sPort, tryzhdrtype, ref Zmodem.Txhdr);
 							init_loops++;
@@ -293,15 +293,15 @@ namespace ELRARIO.FileTransfer
 								pollOnNext = true;
 								break;
 							case GOT_ZFILE:
-								zconv = Zmodem.Rxhdr[3];
-								if((Zmodem.Rxhdr[2] & ZMSKNOLOC) >0)
+								zconv = Zmodem.Rxhdr[ZF0];
+								if((Zmodem.Rxhdr[ZF1] & ZMSKNOLOC) >0)
 								{
-									Zmodem.Rxhdr[2] = (byte)(Zmodem.Rxhdr[2] & ~ZMSKNOLOC);
+									Zmodem.Rxhdr[ZF1] = (byte)(Zmodem.Rxhdr[ZF1] & ~ZMSKNOLOC);
 									skipifnotfound = true;
 								}
 
-								zmanag = Zmodem.Rxhdr[2];
-								ztrans = Zmodem.Rxhdr[1];
+								zmanag = Zmodem.Rxhdr[ZF1];
+								ztrans = Zmodem.Rxhdr[ZF2];
 								tryzhdrtype = ZRINIT;
 								
 								Array.Clear(rxbuff, 0, rxbuff.Length);
@@ -319,7 +319,7 @@ namespace ELRARIO.FileTransfer
 								Zmodem.zshhdr(sPort, ZNAK, ref Zmodem.Txhdr);
 								return true;
 							case GOT_ZSINIT:
-								zctlEsc |= ((TESCCTL & Zmodem.Rxhdr[3]) ==0 ? false : true);
+								zctlEsc |= ((TESCCTL & Zmodem.Rxhdr[ZF0]) ==0 ? false : true);
 								nbytes = 0;
 								if(Zmodem.zrdata(sPort, ref Zmodem.Attn, ref nbytes) == GOTCRCW)
 								{

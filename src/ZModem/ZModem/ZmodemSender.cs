@@ -316,7 +316,7 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
 
             StringBuilder sb=new StringBuilder();
  
-            uint date=(uint)(fi.LastWriteTimeUtc.Subtract(epoch).Ticks/10000000);
+            uint date=(uint)(fi.LastWriteTimeUtc.Subtract(epoch).Ticks/TimeSpan.TicksPerSecond);
 
 
             // Receiver, please receive a file      
