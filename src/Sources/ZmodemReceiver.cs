@@ -272,14 +272,12 @@ namespace ELRARIO.FileTransfer
 						}
 						
 						//Recieving responses on zinit
-						int read;
-
 						//read can be a result of following errors OR GOT= hdrtypes.
-						int errreturn = read = Zmodem.zgethdr(sPort, ref Zmodem.Rxhdr, 0, ref rxpos);
+						int read = Zmodem.zgethdr(sPort, ref Zmodem.Rxhdr, 0, ref rxpos);
 
 						
 					
-						switch (errreturn)
+						switch (read)
 						{
 							case ZRQINIT:
 								zrqinits_received++;
@@ -319,7 +317,7 @@ namespace ELRARIO.FileTransfer
 								Zmodem.zshhdr(sPort, ZNAK, ref Zmodem.Txhdr);
 								return true;
 							case GOT_ZSINIT:
-								zctlEsc |= ((TESCCTL & Zmodem.Rxhdr[ZF0]) ==0 ? false : true);
+								zctlEsc |= (TESCCTL & Zmodem.Rxhdr[ZF0]) != 0;
 								nbytes = 0;
 								if(Zmodem.zrdata(sPort, ref Zmodem.Attn, ref nbytes) == GOTCRCW)
 								{
@@ -335,7 +333,6 @@ namespace ELRARIO.FileTransfer
 								Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
 								return true;
 							case GOT_ZCOMMAND:
-								byte cmdzack1 = Zmodem.Rxhdr[3];
 								Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
 
 								state = STATES.DONE;
@@ -812,7 +809,7 @@ namespace ELRARIO.FileTransfer
 				if(zmanag == ZMNEW || zmanag == ZMNEWL)
 				{
 
-					bool isnewer = ((new FileInfo(zm.fname)).LastWriteTimeUtc > zm.modtime) ? true : false;
+					bool isnewer = new FileInfo(zm.fname).LastWriteTimeUtc > zm.modtime;
 						
 					if (zmanag == ZMNEW)
 					{
@@ -942,7 +939,7 @@ namespace ELRARIO.FileTransfer
 					{
 						try
 						{
-							zm.fs.Seek((long)zm.bytes_skipped, SeekOrigin.Begin);
+							zm.fs.Seek(zm.bytes_skipped, SeekOrigin.Begin);
 						}
 						catch
 						{
@@ -1080,17 +1077,17 @@ namespace ELRARIO.FileTransfer
 					{
 						case ZRINIT:
 						case ZFIN:
-							return (int)ERROR;
+							return ERROR;
 
 						case ZCAN:
 							Debug.Print("do_crc_check(): got ZCAN\r\n");
-							return (int)ERROR;
+							return ERROR;
 						
 						case ZCRC:
 							if (remote_dw == local_dw)
-								return (int) ZCRC_EQUAL;			// CRCs MATCH.
+								return ZCRC_EQUAL;			// CRCs MATCH.
 							else
-								return (int) ZCRC_DIFFERS;			//CRC don't match.
+								return ZCRC_DIFFERS;			//CRC don't match.
 						default:
 							continue;
 

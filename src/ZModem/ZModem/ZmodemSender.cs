@@ -323,10 +323,10 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
             while(true) 
             {
                 stohdr(0);
-                Txhdr[ZF0]=(byte)Lzconv;
-                Txhdr[ZF1]=(byte)Lzmanag;
+                Txhdr[ZF0]=Lzconv;
+                Txhdr[ZF1]=Lzmanag;
                 if(Lskipnocor>0) Txhdr[ZF1] |= ZF2_ZMSKNOLOC;
-                Txhdr[ZF2]=(byte)Lztrans;
+                Txhdr[ZF2]=Lztrans;
                 Txhdr[ZF3]=0;
                 zsbhdr(sPort, ZFILE, ref Txhdr);
 
