@@ -361,7 +361,7 @@ namespace ELRARIO.FileTransfer
 					break;
 					
 				case STATES.RECVFILE:
-					if (rzfiles(ref zi)==-1)
+					if (rzfiles(ref zi)==ERROR)
 						return false;
 					break;
 					
@@ -417,14 +417,14 @@ namespace ELRARIO.FileTransfer
 
 			int cnt = ZRQ_MAX;
 
-			if(procheader(ref rxbuff, nbytes, ref zm) == -1)
+			if(procheader(ref rxbuff, nbytes, ref zm) == ERROR)
 			{
 				//Cancel transfer.
 				tryzhdrtype = ZSKIP;
 				return ZSKIP;
 			}
 			
-			if(processZFileInfo(ref zm) == -1)
+			if(processZFileInfo(ref zm) == ERROR)
 			{
 				//Cancel transfer.
 				tryzhdrtype = ZSKIP;
@@ -447,14 +447,14 @@ namespace ELRARIO.FileTransfer
 					if (--cnt<0) 
 					{
 						Debug.Print("rzfile(): error: ZNAK or TIMEOUT");
-						return -1;  /* forget it */
+						return ERROR;  /* forget it */
 					}
 					goto RetryLoader;
 				
 				case ERROR:
 					if (--cnt<0)
 					{
-						return -1;
+						return ERROR;
 					}
 					zmputs(ref Zmodem.Attn);
 					goto RetryLoader;
@@ -465,7 +465,7 @@ namespace ELRARIO.FileTransfer
 					goto RetryLoader;
 					
 				case ZSKIP: 
-					if (!closeit(ref zm)) return -1;
+					if (!closeit(ref zm)) return ERROR;
 					 
 					Debug.Print("rzfile(): sender skipped file\r\n");
 					return read;
@@ -478,7 +478,7 @@ namespace ELRARIO.FileTransfer
 					}
 					if (!closeit(ref zm)) 
 					{
-						return -1;
+						return ERROR;
 					}
 
 					return read;
@@ -489,7 +489,7 @@ namespace ELRARIO.FileTransfer
 						if (--cnt < 0) 
 						{
 							Debug.Print("rzfile(): out of sync\r\n");
-							return -1;
+							return ERROR;
 						}
 						zmputs(ref Zmodem.Attn);
 						goto RetryLoader;
@@ -498,7 +498,7 @@ namespace ELRARIO.FileTransfer
 
 				default:
 					Debug.Print("rzfile(): zgethdr error");
-					return -1;
+					return ERROR;
 			}
 				
 			while(true)
@@ -510,7 +510,7 @@ namespace ELRARIO.FileTransfer
 				{
 					case GOT_ZCRCE: /* CRC next, frame ends, header packet follows */
 						cnt=20;
-						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return -1;
+						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return ERROR;
 						zm.bytes_received+=nbytes;
 						Zmodem.stohdr(zm.bytes_received);
 						Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
@@ -518,13 +518,13 @@ namespace ELRARIO.FileTransfer
 
 					case ZCAN:
 						Debug.Print("rzfile(): zrdata returned ZCAN\r\n");
-						return -1;
+						return ERROR;
 
 					case ERROR: 
 						if (--cnt < 0) 
 						{
 							Debug.Print("rzfile(): zrdata returned ERROR\r\n");
-							return -1;
+							return ERROR;
 						}
 
 						Debug.Print("rzfile(): dumping buffer and sending new ZRPOS.");
@@ -537,14 +537,14 @@ namespace ELRARIO.FileTransfer
 						if (--cnt < 0) 
 						{
 							Debug.Print("rzfile(): zrdata returned TIMEOUT\r\n");
-							return -1;
+							return ERROR;
 						}
 						goto RetryLoader;
 
 					// CRC next, last frame in file, header pkt follows, and our end is ACK.
 					case GOT_ZCRCW:
 						cnt=20;
-						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return -1;
+						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return ERROR;
 						zm.bytes_received+=nbytes;
 						Zmodem.stohdr(zm.bytes_received);
 						Zmodem.zshhdr(sPort, ZCRCW_ACK, ref Zmodem.Txhdr);
@@ -552,7 +552,7 @@ namespace ELRARIO.FileTransfer
 						
 					case GOT_ZCRCQ:
 						cnt=20;
-						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return -1;
+						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return ERROR;
 						zm.bytes_received+=nbytes;
 						Zmodem.stohdr(zm.bytes_received);
 						Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
@@ -560,7 +560,7 @@ namespace ELRARIO.FileTransfer
 
 					case GOT_ZCRCG:
 						cnt=20;
-						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return -1;
+						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return ERROR;
 						zm.bytes_received+=nbytes;
 						break;
 
@@ -816,7 +816,7 @@ namespace ELRARIO.FileTransfer
 						if(isnewer == true)
 						{
 							Debug.Print("Skipping: " + zm.fname + ", newer file exists.");
-							return -1;
+							return ERROR;
 						}
 					}
 					else //ZMNEWL
@@ -826,7 +826,7 @@ namespace ELRARIO.FileTransfer
 						if(isnewer == true &&  fsize > zm.bytes_total )
 						{
 							Debug.Print("Skipping: " + zm.fname + ", newer and longer file exists.");
-							return -1;
+							return ERROR;
 						}
 					}
 				}
@@ -835,7 +835,7 @@ namespace ELRARIO.FileTransfer
 				{
 					int crcret = do_crc_check(ref zm, 0);
 
-					if(crcret == ERROR) return -1;
+					if(crcret == ERROR) return ERROR;
 					if(crcret != 0)
 					{
 						Debug.Print("Skipping, CRC match on local and remote files.");
@@ -1099,7 +1099,7 @@ namespace ELRARIO.FileTransfer
 			}
 
 			//failure means return FAIL.
-			return -1; 
+			return ERROR; 
 		}
 
 		//Utilities
