@@ -21,9 +21,6 @@ namespace ELRARIO.FileTransfer
 		private const int ZCRC_DIFFERS = 0;
 		private const int ZCRC_EQUAL = 1;
 
-		//Header type acknowledged after a ZCRCW data frame.
-		private const byte ZCRCW_ACK = ZACK;
-
 		//Local handling of existing files.
 		public enum ManageOpts
 		{
@@ -290,7 +287,7 @@ namespace ELRARIO.FileTransfer
 							case TIMEOUT:
 								pollOnNext = true;
 								break;
-							case GOT_ZFILE:
+							case ZFILE:
 								zconv = Zmodem.Rxhdr[ZF0];
 								if((Zmodem.Rxhdr[ZF1] & ZMSKNOLOC) >0)
 								{
@@ -307,7 +304,7 @@ namespace ELRARIO.FileTransfer
 								//zrdata will return ZCRCW if matching, else an error code.
 								read = Zmodem.zrdata(sPort, ref rxbuff, ref nbytes);
 
-								if(read == GOTCRCW)
+								if(read == GOT_ZCRCW)
 								{
 									state = STATES.RECVFILE;
 									return true;
@@ -316,10 +313,10 @@ namespace ELRARIO.FileTransfer
 								//CRC mismatch
 								Zmodem.zshhdr(sPort, ZNAK, ref Zmodem.Txhdr);
 								return true;
-							case GOT_ZSINIT:
+							case ZSINIT:
 								zctlEsc |= (TESCCTL & Zmodem.Rxhdr[ZF0]) != 0;
 								nbytes = 0;
-								if(Zmodem.zrdata(sPort, ref Zmodem.Attn, ref nbytes) == GOTCRCW)
+								if(Zmodem.zrdata(sPort, ref Zmodem.Attn, ref nbytes) == GOT_ZCRCW)
 								{
 									Zmodem.stohdr(1);
 									Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
@@ -328,17 +325,17 @@ namespace ELRARIO.FileTransfer
 
 								Zmodem.zshhdr(sPort, ZNAK, ref Zmodem.Txhdr);
 								return true;
-							case GOT_ZFREECNT:
+							case ZFREECNT:
 								Zmodem.stohdr(getfree());
 								Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
 								return true;
-							case GOT_ZCOMMAND:
+							case ZCOMMAND:
 								Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
 
 								state = STATES.DONE;
 								
 								return true;
-							case GOT_ZCOMPL:
+							case ZCOMPL:
 								return true;
 							case ZFIN:
 								ackbibi();
@@ -459,7 +456,7 @@ namespace ELRARIO.FileTransfer
 					zmputs(ref Zmodem.Attn);
 					goto RetryLoader;
 			
-				case GOT_ZFILE:
+				case ZFILE:
 					nbytes = 0;
 					if(Zmodem.zrdata(sPort, ref rxbuff, ref nbytes) == ERROR) Debug.Print("rzfile(): error on zrdata from ZFILE header.");
 					goto RetryLoader;
@@ -547,7 +544,7 @@ namespace ELRARIO.FileTransfer
 						if (putsec(ref zm, ref rxbuff, nbytes) != 0) return ERROR;
 						zm.bytes_received+=nbytes;
 						Zmodem.stohdr(zm.bytes_received);
-						Zmodem.zshhdr(sPort, ZCRCW_ACK, ref Zmodem.Txhdr);
+						Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
 						goto reloader;
 						
 					case GOT_ZCRCQ:

@@ -48,13 +48,6 @@ namespace ELRARIO.FileTransfer
         public const int ZFREECNT = 17;
         public const int ZCOMMAND = 18;
 
-        // What zgethdr returns for these headers
-        public const int GOT_ZFILE = ZFILE;
-        public const int GOT_ZSINIT = ZSINIT;
-        public const int GOT_ZFREECNT = ZFREECNT;
-        public const int GOT_ZCOMMAND = ZCOMMAND;
-        public const int GOT_ZCOMPL = ZCOMPL;
-
         // Frame ends of a data subpacket, after ZDLE
         public const byte ZCRCE = (byte)'h';   // frame ends, header follows, no reply
         public const byte ZCRCG = (byte)'i';   // frame goes on, no reply
@@ -69,7 +62,6 @@ namespace ELRARIO.FileTransfer
         public const int GOT_ZCRCG = GOTOR | ZCRCG;
         public const int GOT_ZCRCQ = GOTOR | ZCRCQ;
         public const int GOT_ZCRCW = GOTOR | ZCRCW;
-        public const int GOTCRCW = GOT_ZCRCW;
         private const int GOTCAN = GOTOR | CAN;
 
         // Header byte indexes
@@ -103,7 +95,6 @@ namespace ELRARIO.FileTransfer
         public const int ZMCHNG = 8;
         public const int ZMMASK = 0x1F;
         public const int ZMSKNOLOC = 0x80;
-        public const int ZF2_ZMSKNOLOC = ZMSKNOLOC;
 
         // Mode bit of a Unix regular file in the ZFILE data
         public const uint UNIXFILE = 0x8000;

@@ -325,7 +325,7 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
                 stohdr(0);
                 Txhdr[ZF0]=Lzconv;
                 Txhdr[ZF1]=Lzmanag;
-                if(Lskipnocor>0) Txhdr[ZF1] |= ZF2_ZMSKNOLOC;
+                if(Lskipnocor>0) Txhdr[ZF1] |= ZMSKNOLOC;
                 Txhdr[ZF2]=Lztrans;
                 Txhdr[ZF3]=0;
                 zsbhdr(sPort, ZFILE, ref Txhdr);
