@@ -428,13 +428,13 @@ namespace ELRARIO.FileTransfer
 				return ZSKIP;
 			}
 
-			RetryLoader:
+			sendzrpos:
 			//Tell the sender the position to (re)start from.
 			Zmodem.stohdr(zm.bytes_received);
 			
 			Zmodem.zshhdr(sPort, ZRPOS, ref Zmodem.Txhdr);
 			
-			reloader:
+			nxthdr:
 			read = Zmodem.zgethdr(sPort, ref Zmodem.Rxhdr, 0, ref rxpos);
 			
 			switch (read)
@@ -446,7 +446,7 @@ namespace ELRARIO.FileTransfer
 						Debug.Print("rzfile(): error: ZNAK or TIMEOUT");
 						return ERROR;  /* forget it */
 					}
-					goto RetryLoader;
+					goto sendzrpos;
 				
 				case ERROR:
 					if (--cnt<0)
@@ -454,12 +454,12 @@ namespace ELRARIO.FileTransfer
 						return ERROR;
 					}
 					zmputs(ref Zmodem.Attn);
-					goto RetryLoader;
+					goto sendzrpos;
 			
 				case ZFILE:
 					nbytes = 0;
 					if(Zmodem.zrdata(sPort, ref rxbuff, ref nbytes) == ERROR) Debug.Print("rzfile(): error on zrdata from ZFILE header.");
-					goto RetryLoader;
+					goto sendzrpos;
 					
 				case ZSKIP: 
 					if (!closeit(ref zm)) return ERROR;
@@ -471,7 +471,7 @@ namespace ELRARIO.FileTransfer
 					if (Zmodem.rclhdr(ref Zmodem.Rxhdr)!=zm.bytes_received) 
 					{
 						errors =0;
-						goto reloader;
+						goto nxthdr;
 					}
 					if (!closeit(ref zm)) 
 					{
@@ -489,7 +489,7 @@ namespace ELRARIO.FileTransfer
 							return ERROR;
 						}
 						zmputs(ref Zmodem.Attn);
-						goto RetryLoader;
+						goto sendzrpos;
 					}
 					break;
 
@@ -511,7 +511,7 @@ namespace ELRARIO.FileTransfer
 						zm.bytes_received+=nbytes;
 						Zmodem.stohdr(zm.bytes_received);
 						Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
-						goto reloader;
+						goto nxthdr;
 
 					case ZCAN:
 						Debug.Print("rzfile(): zrdata returned ZCAN\r\n");
@@ -528,7 +528,7 @@ namespace ELRARIO.FileTransfer
 						Zmodem.purgeline(sPort);
 						zmputs(ref Zmodem.Attn);		// try resyncing
 
-						goto RetryLoader;
+						goto sendzrpos;
 
 					case TIMEOUT: 
 						if (--cnt < 0) 
@@ -536,7 +536,7 @@ namespace ELRARIO.FileTransfer
 							Debug.Print("rzfile(): zrdata returned TIMEOUT\r\n");
 							return ERROR;
 						}
-						goto RetryLoader;
+						goto sendzrpos;
 
 					// CRC next, last frame in file, header pkt follows, and our end is ACK.
 					case GOT_ZCRCW:
@@ -545,7 +545,7 @@ namespace ELRARIO.FileTransfer
 						zm.bytes_received+=nbytes;
 						Zmodem.stohdr(zm.bytes_received);
 						Zmodem.zshhdr(sPort, ZACK, ref Zmodem.Txhdr);
-						goto reloader;
+						goto nxthdr;
 						
 					case GOT_ZCRCQ:
 						cnt=20;
@@ -563,7 +563,7 @@ namespace ELRARIO.FileTransfer
 
 					default:
 						Debug.Print("rzfile(): unhandled Reply");
-						goto RetryLoader;
+						goto sendzrpos;
 				}
 			}
 		}
@@ -1025,7 +1025,7 @@ namespace ELRARIO.FileTransfer
 
 			
 			//operate CRC32 over the entire local file, or specified byte count.
-			remote_dw = 0xFFFFFFFF;
+			local_dw = 0xFFFFFFFF;
 
 			
 			//count down from the end of the file or skip_bytes.
@@ -1040,12 +1040,12 @@ namespace ELRARIO.FileTransfer
 				if(c == -1)
 					break;
 
-				remote_dw = CRC.UPDC32((byte)c, remote_dw);
+				local_dw = CRC.UPDC32((byte)c, local_dw);
 
 			}
 	
 			//invert all the bits.
-			remote_dw = ~remote_dw;
+			local_dw = ~local_dw;
 			
 			//reset the file position to the beginning.
 			zm.fs.Seek(0, SeekOrigin.Begin);
@@ -1069,7 +1069,7 @@ namespace ELRARIO.FileTransfer
 					n++;
 					uint dw = 0;
 					c = Zmodem.zgethdr(sPort, ref Zmodem.Rxhdr, 0, ref dw);
-					local_dw =dw;
+					remote_dw =dw;
 					switch (c)
 					{
 						case ZRINIT:

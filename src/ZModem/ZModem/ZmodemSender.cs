@@ -241,7 +241,7 @@ namespace ELRARIO.FileTransfer
             return false;
         }
 
-        private int sendZSInit(ref byte[] fname, ushort fname_len)
+        private int sendZSInit(ref byte[] attn, ushort attn_len)
         {
             int c;
             uint rxpos =0;
@@ -256,7 +256,7 @@ namespace ELRARIO.FileTransfer
                     } else {
                         zsbhdr(sPort, ZSINIT, ref Txhdr);
                     }
-                    ZSDATA (ref fname, fname_len, ZCRCW);
+                    ZSDATA (ref attn, attn_len, ZCRCW);
                     switch (c = zgethdr(sPort, ref Rxhdr, 0, ref rxpos)) {
                         case ZCAN:
                             Debug.Print("sendZSInit(): GOT ZCAN");
