@@ -333,8 +333,9 @@ Debug.Print("sendZSInit(): GOT TOO MANY ERROR");
                 sb = new StringBuilder();
                 sb.Append(fi.Name + "\0" + fi.Length + " " + makeOctalString(date) + "\0");
 
-                byte[] temp=new byte[System.Text.Encoding.UTF8.GetByteCount(sb.ToString())+2];
-                System.Array.Copy(System.Text.Encoding.UTF8.GetBytes(sb.ToString()), temp, System.Text.Encoding.UTF8.GetBytes(sb.ToString()).Length);
+                byte[] info=System.Text.Encoding.UTF8.GetBytes(sb.ToString());
+                byte[] temp=new byte[info.Length+2];
+                System.Array.Copy(info, temp, info.Length);
                 Debug.Print("Sending ZDATA with string: " + sb.ToString());
 
                 if(temp.Length>1024)
